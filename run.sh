@@ -4,12 +4,17 @@
 # Every server is this script's own instance, in $WORK, on its own port; the script stops them when it ends.
 set -euo pipefail
 cd "$(dirname "$0")"
-ROOT=$PWD
 WORK=${WORK:-/tmp/pelritra}
 MYSQL_PORT=3307 REDIS_PORT=6390 PLATFORM_PORT=8091 MSSQL_PORT=14330
 export PATH=$PATH:/usr/sbin
-PIDS=()
-trap 'kill "${PIDS[@]}" 2>/dev/null || true' EXIT
+PIDS=() SERVICE_LOCK=""
+cleanup() {
+  set +e
+  [ -n "$SERVICE_LOCK" ] && kill -TERM "$(cat "$SERVICE_LOCK")" && sleep 2
+  kill "${PIDS[@]}" 2>/dev/null
+}
+trap cleanup EXIT
+trap 'exit 130' INT TERM
 
 install() {
   local need=""
@@ -52,7 +57,7 @@ case "${1:-}" in
     dotnet build tests/PelriTra.Tests -c Release -nologo -clp:ErrorsOnly
     start_servers
     mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-      tests/PelriTra.Tests/bin/Release/net48/PelriTra.Tests.dll -parallel none -noshadow -xml "$WORK/results.xml" | tee "$WORK/tests.log"
+      tests/PelriTra.Tests/bin/Release/net48/PelriTra.Tests.dll -parallel none -noshadow ${XUNIT_ARGS:-} -xml "$WORK/results.xml" | tee "$WORK/tests.log"
     grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*' "$WORK/tests.log" | tail -1 |
       awk -F'[:,] *' '{ print $2 - $4 - $6 " passed, " $4 + $6 " failed"; exit ($4 + $6 > 0) }'
     ;;
@@ -60,16 +65,18 @@ case "${1:-}" in
     install
     dotnet build src/PelriTra -c Release -nologo -clp:ErrorsOnly
     start_servers
-    python3 -c 'import sqlite3, sys; sqlite3.connect(sys.argv[1]).executescript(open(sys.argv[2]).read())' "$WORK/sqlserver.sqlite" example/schema.sql
-    mkdir -p "$WORK/service" "$WORK/pictures"
+    mariadb --socket="$WORK/mysql.sock" pelritra <example/schema.sql
+    mkdir -p "$WORK/service"
     cp -r src/PelriTra/bin/Release/net48/. "$WORK/service/"
-    sed "s#\$WORK#$WORK#g; s#\$MSSQL_DB#$MSSQL_DB#g" example/platform.json >"$WORK/platform.json"
+    sed "s#\$MYSQL_DB#$MYSQL_DB#" example/platform.json >"$WORK/platform.json"
     sed "s#\$REDIS_SERVER#$REDIS_SERVER#g" example/config.ini >"$WORK/service/config.ini"
     mono-service -d:"$WORK/service" -l:"$WORK/service.lock" PelriTra.exe
-    trap 'kill -TERM $(cat "$WORK/service.lock"); sleep 2; kill "${PIDS[@]}" 2>/dev/null || true' EXIT
+    SERVICE_LOCK=$WORK/service.lock
     echo "PelriTra runs under mono-service (lock $WORK/service.lock). Its log follows; Ctrl-C stops it and the servers."
-    echo "Look at: $WORK/service/logs.txt, $WORK/eventlog, $WORK/platform.json, $WORK/sqlserver.sqlite (SQLite), $WORK/pictures"
-    sleep 1 && tail -n +1 -f "$WORK/service/logs.txt"
+    echo "Look at: $WORK/service/logs.txt, $WORK/eventlog, $WORK/platform.json and: mariadb --socket=$WORK/mysql.sock pelritra"
+    sleep 1
+    tail -n +1 -f "$WORK/service/logs.txt" & PIDS+=($!)
+    wait
     ;;
   *) echo "usage: bash run.sh test|example" >&2; exit 2 ;;
 esac
