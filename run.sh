@@ -56,10 +56,12 @@ case "${1:-}" in
     install
     dotnet build tests/PelriTra.Tests -c Release -nologo -clp:ErrorsOnly
     start_servers
-    mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-      tests/PelriTra.Tests/bin/Release/net48/PelriTra.Tests.dll -parallel none -noshadow ${XUNIT_ARGS:-} -xml "$WORK/results.xml" | tee "$WORK/tests.log"
+    status=0
+    mono "$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+      tests/PelriTra.Tests/bin/Release/net48/PelriTra.Tests.dll -parallel none -noshadow | tee "$WORK/tests.log" || status=$?
     grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*' "$WORK/tests.log" | tail -1 |
-      awk -F'[:,] *' '{ print $2 - $4 - $6 " passed, " $4 + $6 " failed"; exit ($4 + $6 > 0) }'
+      awk -F'[:,] *' '{ print $2 - $4 - $6 " passed, " $4 + $6 " failed" }'
+    exit $status
     ;;
   example)
     install
