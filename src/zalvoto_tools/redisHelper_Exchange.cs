@@ -52,11 +52,12 @@ namespace zalvoto_tools
             }
         }
 
-        //订阅频道，收到消息时触发 onRecviceChanged；Redis 地址取配置 [system] redisServer
+        //订阅频道（每个频道一次），收到消息时触发 onRecviceChanged；Redis 地址取配置 [system] redisServer
         public static void Subscribe(string channel)
         {
             if (redis == null)
                 redis = ConnectionMultiplexer.Connect(IniFiles.ReadString("system", "redisServer", "127.0.0.1:6379"));
+            redis.GetSubscriber().Unsubscribe(RedisChannel.Literal(channel));
             redis.GetSubscriber().Subscribe(RedisChannel.Literal(channel), (ch, message) => onRecviceChanged?.Invoke(ch, message));
         }
     }

@@ -72,6 +72,8 @@ namespace PelriTra.Tests
             WaitFor(() => CurrentSystem() == "XD|GX1|DB|", 10);
 
             Assert.Equal("XD|GX1|DB|", CurrentSystem());
+            //every earlier start added a handler of the message: let their reloads end before the next test
+            WaitFor(() => { int length = Log().Length; System.Threading.Thread.Sleep(1000); return Log().Length == length; }, 60);
         }
 
         [Fact]
