@@ -10,21 +10,7 @@ namespace zalvoto_tools
     {
         public static int ExecuteNonQuery(string connectionString, CommandType cmdType, string cmdText, params MySqlParameter[] commandParameters)
         {
-            using (MySqlConnection conn = new MySqlConnection(connectionString))
-            using (MySqlCommand cmd = new MySqlCommand(cmdText, conn))
-            {
-                cmd.CommandType = cmdType;
-                cmd.Parameters.AddRange(commandParameters);
-                try
-                {
-                    conn.Open();
-                    return cmd.ExecuteNonQuery();
-                }
-                finally
-                {
-                    cmd.Parameters.Clear();  //调用方会把同一组参数用于下一条语句
-                }
-            }
+            return SqlHelper.ExecuteNonQuery(new MySqlConnection(connectionString), cmdType, cmdText, commandParameters);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.Common;
 using System.Data.SqlClient;
 
 namespace zalvoto_tools
@@ -10,9 +11,16 @@ namespace zalvoto_tools
     {
         public static int ExecuteNonQuery(string connectionString, CommandType cmdType, string cmdText, params SqlParameter[] commandParameters)
         {
-            using (SqlConnection conn = new SqlConnection(connectionString))
-            using (SqlCommand cmd = new SqlCommand(cmdText, conn))
+            return ExecuteNonQuery(new SqlConnection(connectionString), cmdType, cmdText, commandParameters);
+        }
+
+        //SqlHelper 与 MySqlHelper 共用
+        internal static int ExecuteNonQuery(DbConnection connection, CommandType cmdType, string cmdText, DbParameter[] commandParameters)
+        {
+            using (DbConnection conn = connection)
+            using (DbCommand cmd = conn.CreateCommand())
             {
+                cmd.CommandText = cmdText;
                 cmd.CommandType = cmdType;
                 cmd.Parameters.AddRange(commandParameters);
                 try

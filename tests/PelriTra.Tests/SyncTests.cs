@@ -100,35 +100,30 @@ namespace PelriTra.Tests
         [Fact]
         public void Engineers_feedback_lands_as_calls_of_the_feedback_procedure()
         {
-            Schema("mssql");
-            var company = Company(Db("mssql"));
-            company["feedback"] = new[] {
-                new { record_table = "da_wxjl", record_number = "R1", info_num = "I1", subid = "1", feedback_person = "张三", feedback_content = "已到场", feedback_type = "1" },
-                new { record_table = "da_wxjl", record_number = "R2", info_num = "I2", subid = "2", feedback_person = "李四", feedback_content = "已完成", feedback_type = "2" } };
-            Platform(company);
-            Start();
-
-            PelriTraService.DownLoad_Message_Feedback_Info();
-
-            Assert.Equal(new[] { "da_wxjl|R1|I1|1|张三|已到场|1", "da_wxjl|R2|I2|2|李四|已完成|2" }, Query("mssql",
-                "select record_table, record_number, info_num, subid, feedback_person, feedback_content, feedback_type from proc_exec_app_message_feedback_add order by record_number"));
+            Messages_land_as_calls("feedback", PelriTraService.DownLoad_Message_Feedback_Info, "proc_exec_app_message_feedback_add",
+                "feedback_person", "feedback_content", "feedback_type");
         }
 
         [Fact]
         public void Engineers_replies_land_as_calls_of_the_reply_procedure()
         {
+            Messages_land_as_calls("reply", PelriTraService.DownLoad_Message_Reply_Info, "proc_exec_app_message_reply_add",
+                "reply_person", "reply_content", "reply_node");
+        }
+
+        void Messages_land_as_calls(string list, Action download, string procedure, params string[] columns)
+        {
             Schema("mssql");
             var company = Company(Db("mssql"));
-            company["reply"] = new[] {
-                new { record_table = "da_wxjl", record_number = "R1", info_num = "I1", subid = "1", reply_person = "张三", reply_content = "收到", reply_node = "n1" },
-                new { record_table = "da_wxjl", record_number = "R2", info_num = "I2", subid = "2", reply_person = "李四", reply_content = "好的", reply_node = "n2" } };
+            string[] all = new[] { "record_table", "record_number", "info_num", "subid" }.Concat(columns).ToArray();
+            company[list] = new[] { "一", "二" }.Select(n => all.ToDictionary(c => c, c => c + n)).ToArray();
             Platform(company);
             Start();
 
-            PelriTraService.DownLoad_Message_Reply_Info();
+            download();
 
-            Assert.Equal(new[] { "da_wxjl|R1|I1|1|张三|收到|n1", "da_wxjl|R2|I2|2|李四|好的|n2" }, Query("mssql",
-                "select record_table, record_number, info_num, subid, reply_person, reply_content, reply_node from proc_exec_app_message_reply_add order by record_number"));
+            Assert.Equal(new[] { string.Join("|", all.Select(c => c + "一")), string.Join("|", all.Select(c => c + "二")) },
+                Query("mssql", "select " + string.Join(", ", all) + " from " + procedure + " order by subid"));
         }
 
         //job 11: pictures of the four known types are saved, recorded and accepted; others are not saved, a missing one is not accepted
