@@ -56,6 +56,22 @@ namespace PelriTra.Tests
         [Theory]
         [InlineData("mysql")]
         [InlineData("mssql")]
+        public void A_statement_the_local_database_refuses_is_logged(string db)
+        {
+            Schema(db);
+            var company = Company(Db(db, "localupdatesql", "insert into no_such_table values(@record_number)", "localupdateparm", "record_number"));
+            company["download"] = new[] { new { record_number = "A1" } };
+            Platform(company);
+            Start();
+
+            PelriTraService.DownLoad();
+
+            Assert.Matches("处理下载数据失败：.*no_such_table", Log());
+        }
+
+        [Theory]
+        [InlineData("mysql")]
+        [InlineData("mssql")]
         public void Wait_records_run_the_wait_statement_with_mapped_values(string db)
         {
             Schema(db);
