@@ -21,7 +21,7 @@ import sys
 DATABASE = sys.argv[1] if len(sys.argv) > 1 else 'sqlserver.sqlite'
 PACKET_SIZE = 4096
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])  # SQL_Latin1_General_CP1_CI_AS
-NVARCHAR, VARCHAR, NCHAR, CHAR, INTN = 0xE7, 0xA7, 0xEF, 0xAF, 0x26
+NVARCHAR, VARCHAR = 0xE7, 0xA7
 EXECUTE = re.compile(r'^\s*exec(?:ute)?\s+([\w.\[\]]+)\s*(.*)$', re.I | re.S)
 
 
@@ -57,7 +57,7 @@ def error(message):
 
 
 class Reader:
-    def __init__(self, data, pos=0):
+    def __init__(self, data, pos):
         self.data, self.pos = data, pos
 
     def take(self, n):
@@ -72,15 +72,11 @@ class Reader:
         name = self.take(self.unpack('<B') * 2).decode('utf-16-le').lstrip('@')
         output = self.unpack('<B') & 0x01
         kind = self.unpack('<B')
-        if kind == INTN:
-            self.take(1)
-            size = self.unpack('<B')
-            return name, (int.from_bytes(self.take(size), 'little', signed=True) if size else None), output
-        if kind not in (NVARCHAR, VARCHAR, NCHAR, CHAR):
+        if kind not in (NVARCHAR, VARCHAR):
             raise ValueError('parameter type 0x%02X is not supported by the stand-in' % kind)
         max_len = self.unpack('<H')
         self.take(5)
-        encoding = 'utf-16-le' if kind in (NVARCHAR, NCHAR) else 'cp1252'
+        encoding = 'utf-16-le' if kind == NVARCHAR else 'cp1252'
         if max_len == 0xFFFF:  # PLP: (n)varchar(max)
             if self.unpack('<Q') == 0xFFFFFFFFFFFFFFFF:
                 return name, None, output
