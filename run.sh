@@ -77,7 +77,7 @@ case "${1:-}" in
     echo "PelriTra runs under mono-service (lock $WORK/service.lock). Its log follows; Ctrl-C stops it and the servers."
     echo "Look at: $WORK/service/logs.txt, $WORK/eventlog, $WORK/platform.json and: mariadb --socket=$WORK/mysql.sock pelritra"
     sleep 1
-    tail -n +1 -f "$WORK/service/logs.txt" & PIDS+=($!)
+    tail -n +1 -F "$WORK/service/logs.txt" & PIDS+=($!)
     wait
     ;;
   *) echo "usage: bash run.sh test|example" >&2; exit 2 ;;

@@ -565,7 +565,7 @@ namespace PelriTra
                     if(CurrentTime !="")
                     {
                         DateTime nowTime = DateTime.Now;
-                        nowTime = nowTime.AddMinutes(-autodown_second);
+                        nowTime = nowTime.AddSeconds(-autodown_second);
                         if (nowTime.ToString("yyyy-MM-ddHH:mm:ss").CompareTo(CurrentTime) > 0)
                         {
                             
@@ -1395,7 +1395,7 @@ namespace PelriTra
                                                     if (dtStr[k] != "")
                                                     {
                                                         content = dtStr[k] + ":";
-                                                        Index = qqq.IndexOf(content);
+                                                        Index = ("|" + qqq).IndexOf("|" + content);
                                                         if (Index >= 0)
                                                         {
 
@@ -1409,7 +1409,7 @@ namespace PelriTra
                                             else
                                             {
                                                 content = dt.Rows[i][LocalUpdateParm[j]].ToString() + ":";
-                                                Index = qqq.IndexOf(content);
+                                                Index = ("|" + qqq).IndexOf("|" + content);
                                                 if (Index >= 0)
                                                 {
                                                     LocalTransBody = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
@@ -1459,7 +1459,7 @@ namespace PelriTra
                                                     if (dtStr[k] != "")
                                                     {
                                                         content = dtStr[k] + ":";
-                                                        Index = qqq.IndexOf(content);
+                                                        Index = ("|" + qqq).IndexOf("|" + content);
                                                         if (Index >= 0)
                                                         {
                                                             LocalTransBody = LocalTransBody + qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length)) + ",";
@@ -1472,7 +1472,7 @@ namespace PelriTra
                                             else
                                             {
                                                 content = dt.Rows[i][LocalUpdateParm[j]].ToString() + ":";
-                                                Index = qqq.IndexOf(content);
+                                                Index = ("|" + qqq).IndexOf("|" + content);
                                                 if (Index >= 0)
                                                 {
                                                     LocalTransBody = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
@@ -1573,7 +1573,7 @@ namespace PelriTra
                                             if (dtStr[k] != "")
                                             {
                                                 content = dtStr[k] + ":";
-                                                Index = qqq.IndexOf(content);
+                                                Index = ("|" + qqq).IndexOf("|" + content);
                                                 if (Index >= 0)
                                                 {
 
@@ -1587,7 +1587,7 @@ namespace PelriTra
                                     else
                                     {
                                         content = dt.Rows[i][LocalUpdateWaitParm[j]].ToString() + ":";
-                                        Index = qqq.IndexOf(content);
+                                        Index = ("|" + qqq).IndexOf("|" + content);
                                         if (Index >= 0)
                                         {
                                             LocalTransBody = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
@@ -1639,7 +1639,7 @@ namespace PelriTra
                                             if (dtStr[k] != "")
                                             {
                                                 content = dtStr[k] + ":";
-                                                Index = qqq.IndexOf(content);
+                                                Index = ("|" + qqq).IndexOf("|" + content);
                                                 if (Index >= 0)
                                                 {
                                                     LocalTransBody = LocalTransBody + qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length)) + ",";
@@ -1652,7 +1652,7 @@ namespace PelriTra
                                     else
                                     {
                                         content = dt.Rows[i][LocalUpdateWaitParm[j]].ToString() + ":";
-                                        Index = qqq.IndexOf(content);
+                                        Index = ("|" + qqq).IndexOf("|" + content);
                                         if (Index >= 0)
                                         {
                                             LocalTransBody = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
@@ -1889,7 +1889,7 @@ namespace PelriTra
             WebResponse webResponse = webRequest.GetResponse();
             Stream st = webResponse.GetResponseStream();
 
-            FileStream stream = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Write);
+            FileStream stream = new FileStream(filePath, FileMode.Create, FileAccess.Write);
             Byte[] pReadByte = new Byte[512];
             int r = 0;
             try

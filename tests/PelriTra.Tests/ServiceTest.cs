@@ -163,6 +163,7 @@ namespace PelriTra.Tests
             Execute(db, "create table jobs(record_number varchar(50), engineerid varchar(200), memo varchar(200), state varchar(20))",
                 "create table waits(record_number varchar(50), engineerid varchar(200))",
                 "create table engineers(code varchar(20), name varchar(50))",
+                "insert into engineers values('ae1', '王五')",
                 "insert into engineers values('e1', '张三')",
                 "insert into engineers values('e2', '李四')");
             if (db != "mysql")

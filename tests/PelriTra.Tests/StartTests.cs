@@ -84,6 +84,12 @@ namespace PelriTra.Tests
             Start();
             Assert.True(Timer("t").Enabled && Timer("t_main").Enabled);
 
+            //a cycle that has not ended after four cycles (expire_minute 1): the watchdog starts the timer again
+            Timer("t").Enabled = false;
+            zalvoto_tools.IniFiles.WriteString("system", "current_time", System.DateTime.Now.AddMinutes(-10).ToString("yyyy-MM-ddHH:mm:ss"));
+            global::PelriTra.PelriTra.MydoEvent_Main(null, null);
+            Assert.True(Timer("t").Enabled);
+
             service.Pause();
             Assert.False(Timer("t").Enabled || Timer("t_main").Enabled);
             Assert.Contains(":服务已暂停", Events());

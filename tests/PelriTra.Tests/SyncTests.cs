@@ -40,7 +40,7 @@ namespace PelriTra.Tests
                 "localupdateparm", "record_number|engineerid|status",
                 "localreplacecolumn", "engineerid",
                 //on SQL Server the table may be a query of the local database
-                "localreplacecolumn_engineerid_table", db == "mysql" ? "e1:张三|e2:李四|" : "SQLselect code, name from engineers"));
+                "localreplacecolumn_engineerid_table", db == "mysql" ? "ae1:王五|e1:张三|e2:李四|" : "SQLselect code, name from engineers"));
             company["download"] = new[] {
                 new { record_number = "A1", engineerid = "e2,e1", status = "1" },
                 new { record_number = "A2", engineerid = "e1", status = "3" } };
@@ -78,7 +78,7 @@ namespace PelriTra.Tests
             var company = Company(Db(db, "localupdatewaitsql", "insert into waits(record_number, engineerid) values(@record_number, '#wxfzr#')",
                 "localupdatewaitparm", "record_number|engineerid",
                 "localreplacewaitcolumn", "engineerid",
-                "localreplacewaitcolumn_engineerid_table", "e1:张三|e2:李四|"));
+                "localreplacewaitcolumn_engineerid_table", "ae1:王五|e1:张三|e2:李四|"));
             company["waitinfo"] = new[] { new { record_number = "W1", engineerid = "e2" }, new { record_number = "W2", engineerid = "e1,e2" } };
             Platform(company);
             Start();
@@ -151,6 +151,7 @@ namespace PelriTra.Tests
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
             Directory.CreateDirectory(folder);
+            File.WriteAllBytes(folder + "a.jpg", new byte[5]);  //an older, longer picture of the same name is replaced
             var company = Company(Db("mssql", "downpicture_savepath", folder));
             company["pictures"] = new[] {
                 new { name = "a.jpg", pass = "upload/a.jpg", type = "1", description = "现场", upload_personnel = "张三", record_number = "R1", info_num = "I1", subid = "1" },
