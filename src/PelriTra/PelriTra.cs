@@ -150,12 +150,12 @@ namespace PelriTra
                                 }
                             }
 
-                            string aaaaa = "";
+                            string localOAParm_str = "";
                             //需要下载输出的OA表单名                                   
-                            aaaaa = Get_SystemDt_String("localoaparm", "", "下载OA表单名称，用|分割", false);     
-                            if(aaaaa != "")
+                            localOAParm_str = Get_SystemDt_String("localoaparm", "", "下载OA表单名称，用|分割", false);     
+                            if(localOAParm_str != "")
                             {
-                                LocalOAParm = aaaaa.Split('|');
+                                LocalOAParm = localOAParm_str.Split('|');
                                 LocalOAColumns = new List<string>();
                                 LocalOAUpdate = new List<string>();
                                 for(int i=0;i<LocalOAParm.Length;i++)
@@ -1386,7 +1386,7 @@ namespace PelriTra
                                         Index = LocalReplaceColumn.IndexOf(LocalUpdateParm[j]);
                                         if (Index >= 0)
                                         {
-                                            string qqq = LocalReplaceColumn_Table[Index];
+                                            string replaceTable = LocalReplaceColumn_Table[Index];
                                             if (dt.Rows[i][LocalUpdateParm[j]].ToString().IndexOf(",") >= 0)
                                             {
                                                 string[] dtStr = dt.Rows[i][LocalUpdateParm[j]].ToString().Split(',');
@@ -1395,13 +1395,13 @@ namespace PelriTra
                                                     if (dtStr[k] != "")
                                                     {
                                                         content = dtStr[k] + ":";
-                                                        Index = ("|" + qqq).IndexOf("|" + content);
+                                                        Index = ("|" + replaceTable).IndexOf("|" + content);
                                                         if (Index >= 0)
                                                         {
 
-                                                            LocalTransBody = LocalTransBody + qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length)) + ",";
+                                                            LocalTransBody = LocalTransBody + replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length)) + ",";
                                                             if (transactions_subid == "" && LocalUpdateParm[j] == "engineerid")
-                                                                transactions_subid = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
+                                                                transactions_subid = replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length));
                                                         }
                                                     }
                                                 }
@@ -1409,12 +1409,12 @@ namespace PelriTra
                                             else
                                             {
                                                 content = dt.Rows[i][LocalUpdateParm[j]].ToString() + ":";
-                                                Index = ("|" + qqq).IndexOf("|" + content);
+                                                Index = ("|" + replaceTable).IndexOf("|" + content);
                                                 if (Index >= 0)
                                                 {
-                                                    LocalTransBody = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
+                                                    LocalTransBody = replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length));
                                                     if (transactions_subid == "" && LocalUpdateParm[j] == "engineerid")
-                                                        transactions_subid = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
+                                                        transactions_subid = replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length));
                                                 }
                                             }
                                         }
@@ -1450,7 +1450,7 @@ namespace PelriTra
                                         Index = LocalReplaceColumn.IndexOf(LocalUpdateParm[j]);
                                         if (Index >= 0)
                                         {
-                                            string qqq = LocalReplaceColumn_Table[Index];
+                                            string replaceTable = LocalReplaceColumn_Table[Index];
                                             if (dt.Rows[i][LocalUpdateParm[j]].ToString().IndexOf(",") >= 0)
                                             {
                                                 string[] dtStr = dt.Rows[i][LocalUpdateParm[j]].ToString().Split(',');
@@ -1459,12 +1459,12 @@ namespace PelriTra
                                                     if (dtStr[k] != "")
                                                     {
                                                         content = dtStr[k] + ":";
-                                                        Index = ("|" + qqq).IndexOf("|" + content);
+                                                        Index = ("|" + replaceTable).IndexOf("|" + content);
                                                         if (Index >= 0)
                                                         {
-                                                            LocalTransBody = LocalTransBody + qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length)) + ",";
+                                                            LocalTransBody = LocalTransBody + replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length)) + ",";
                                                             if (transactions_subid == "" && LocalUpdateParm[j] == "engineerid")
-                                                                transactions_subid = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
+                                                                transactions_subid = replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length));
                                                         }
                                                     }
                                                 }
@@ -1472,12 +1472,12 @@ namespace PelriTra
                                             else
                                             {
                                                 content = dt.Rows[i][LocalUpdateParm[j]].ToString() + ":";
-                                                Index = ("|" + qqq).IndexOf("|" + content);
+                                                Index = ("|" + replaceTable).IndexOf("|" + content);
                                                 if (Index >= 0)
                                                 {
-                                                    LocalTransBody = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
+                                                    LocalTransBody = replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length));
                                                     if (transactions_subid == "" && LocalUpdateParm[j] == "engineerid")
-                                                        transactions_subid = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
+                                                        transactions_subid = replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length));
                                                 }
                                             }
                                         }
@@ -1564,7 +1564,7 @@ namespace PelriTra
                                 Index = LocalReplaceWaitColumn.IndexOf(LocalUpdateWaitParm[j]);
                                 if (Index >= 0)
                                 {
-                                    string qqq = LocalReplaceWaitColumn_Table[Index];
+                                    string replaceTable = LocalReplaceWaitColumn_Table[Index];
                                     if (dt.Rows[i][LocalUpdateWaitParm[j]].ToString().IndexOf(",") >= 0)
                                     {
                                         string[] dtStr = dt.Rows[i][LocalUpdateWaitParm[j]].ToString().Split(',');
@@ -1573,13 +1573,13 @@ namespace PelriTra
                                             if (dtStr[k] != "")
                                             {
                                                 content = dtStr[k] + ":";
-                                                Index = ("|" + qqq).IndexOf("|" + content);
+                                                Index = ("|" + replaceTable).IndexOf("|" + content);
                                                 if (Index >= 0)
                                                 {
 
-                                                    LocalTransBody = LocalTransBody + qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length)) + ",";
+                                                    LocalTransBody = LocalTransBody + replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length)) + ",";
                                                     if (transactions_subid == "" && LocalUpdateWaitParm[j] == "engineerid")
-                                                        transactions_subid = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
+                                                        transactions_subid = replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length));
                                                 }
                                             }
                                         }
@@ -1587,12 +1587,12 @@ namespace PelriTra
                                     else
                                     {
                                         content = dt.Rows[i][LocalUpdateWaitParm[j]].ToString() + ":";
-                                        Index = ("|" + qqq).IndexOf("|" + content);
+                                        Index = ("|" + replaceTable).IndexOf("|" + content);
                                         if (Index >= 0)
                                         {
-                                            LocalTransBody = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
+                                            LocalTransBody = replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length));
                                             if (transactions_subid == "" && LocalUpdateWaitParm[j] == "engineerid")
-                                                transactions_subid = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
+                                                transactions_subid = replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length));
                                         }
                                     }
                                 }
@@ -1630,7 +1630,7 @@ namespace PelriTra
                                 Index = LocalReplaceWaitColumn.IndexOf(LocalUpdateWaitParm[j]);
                                 if (Index >= 0)
                                 {
-                                    string qqq = LocalReplaceWaitColumn_Table[Index];
+                                    string replaceTable = LocalReplaceWaitColumn_Table[Index];
                                     if (dt.Rows[i][LocalUpdateWaitParm[j]].ToString().IndexOf(",") >= 0)
                                     {
                                         string[] dtStr = dt.Rows[i][LocalUpdateWaitParm[j]].ToString().Split(',');
@@ -1639,12 +1639,12 @@ namespace PelriTra
                                             if (dtStr[k] != "")
                                             {
                                                 content = dtStr[k] + ":";
-                                                Index = ("|" + qqq).IndexOf("|" + content);
+                                                Index = ("|" + replaceTable).IndexOf("|" + content);
                                                 if (Index >= 0)
                                                 {
-                                                    LocalTransBody = LocalTransBody + qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length)) + ",";
+                                                    LocalTransBody = LocalTransBody + replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length)) + ",";
                                                     if (transactions_subid == "" && LocalUpdateWaitParm[j] == "engineerid")
-                                                        transactions_subid = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
+                                                        transactions_subid = replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length));
                                                 }
                                             }
                                         }
@@ -1652,12 +1652,12 @@ namespace PelriTra
                                     else
                                     {
                                         content = dt.Rows[i][LocalUpdateWaitParm[j]].ToString() + ":";
-                                        Index = ("|" + qqq).IndexOf("|" + content);
+                                        Index = ("|" + replaceTable).IndexOf("|" + content);
                                         if (Index >= 0)
                                         {
-                                            LocalTransBody = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
+                                            LocalTransBody = replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length));
                                             if (transactions_subid == "" && LocalUpdateWaitParm[j] == "engineerid")
-                                                transactions_subid = qqq.Substring(Index + content.Length, (qqq.IndexOf('|', Index) - Index - content.Length));
+                                                transactions_subid = replaceTable.Substring(Index + content.Length, (replaceTable.IndexOf('|', Index) - Index - content.Length));
                                         }
                                     }
                                 }
