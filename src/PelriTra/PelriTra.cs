@@ -366,7 +366,7 @@ namespace PelriTra
         public PelriTra()
         {
             InitializeComponent();
-            this.CanPauseAndContinue = true; ;
+            this.CanPauseAndContinue = true;
         }
 
         protected override void OnStart(string[] args)
@@ -652,7 +652,6 @@ namespace PelriTra
         }
 
         //下载OA工程师处理数据
-        //이 OA 개발자 처리 데이터 다운로드
         public static void DownLoad_OA()
         {
             try
@@ -1055,7 +1054,6 @@ namespace PelriTra
         }
 
         //20190314下载工程师处理反馈数据
-        //다운로드 엔지니어는 피드백 데이터를 처리
         public static void DownLoad_Message_Feedback_Info()
         {
             try
@@ -1126,7 +1124,6 @@ namespace PelriTra
         }
 
         //解析和处理工程师反馈数据
-        //엔지니어의 피드백 데이터 구문 분석 및 처리
         private static void ImportData_Message_Feedback_Info(DataTable dt)
         {
             try
@@ -1234,7 +1231,6 @@ namespace PelriTra
         }
 
         //解析和处理工程师回复数据
-        //엔지니어의 회신 데이터 구문 분석 및 처리
         private static void ImportData_Message_Reply_Info(DataTable dt)
         {
             try
