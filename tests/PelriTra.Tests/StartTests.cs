@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PelriTra.Tests
 {
-    //jobs 1, 2, 3 and 12: start, first start of a new company, reload on a Redis message, pause, continue and stop
+    //start, first start of a new company, reload on a Redis message, pause, continue and stop
     public class StartTests : ServiceTest
     {
         [Theory]

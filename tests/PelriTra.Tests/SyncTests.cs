@@ -7,7 +7,7 @@ using PelriTraService = global::PelriTra.PelriTra;
 
 namespace PelriTra.Tests
 {
-    //jobs 5, 6, 7 and 10 on both local databases: "mysql" (MariaDB) and "mssql" (the SQL Server stand-in)
+    //new, status, wait and OA records on both local databases: "mysql" (MariaDB) and "mssql" (the SQL Server stand-in)
     public class SyncTests : ServiceTest
     {
         [Theory]
@@ -112,7 +112,7 @@ namespace PelriTra.Tests
                 Marked(oa["leave"], "accepted", "id").Concat(Marked(oa["trip"], "accepted", "id")));
         }
 
-        //jobs 8 and 9 always write to SQL Server
+        //engineers' feedback and replies always go to SQL Server
         [Fact]
         public void Engineers_feedback_lands_as_calls_of_the_feedback_procedure()
         {
@@ -142,7 +142,7 @@ namespace PelriTra.Tests
                 Query("mssql", "select " + string.Join(", ", all) + " from " + procedure + " order by subid"));
         }
 
-        //job 11: pictures of the four known types are saved, recorded and accepted; others are not saved, a missing one is not accepted
+        //pictures of the four known types are saved, recorded and accepted; others are not saved, a missing one is not accepted
         [Fact]
         public void Pictures_are_saved_recorded_and_accepted()
         {
@@ -174,7 +174,7 @@ namespace PelriTra.Tests
             Assert.Equal(new[] { "I1", "I2" }, Marked(PlatformCompany()["pictures"], "accepted", "info_num"));
         }
 
-        //job 4: with useTimer the service runs the whole cycle by itself every expire_minute minutes
+        //with useTimer the service runs the whole cycle by itself every expire_minute minutes
         [Fact]
         public void The_timer_runs_the_cycle_every_expire_minute()
         {
